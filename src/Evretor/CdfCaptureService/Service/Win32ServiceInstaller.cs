@@ -3,6 +3,7 @@ using System.Collections;
 using System.Configuration.Install;
 using System.ServiceProcess;
 using Obrotro.Evretor.Utils.Windows;
+using static Obrotro.Evretor.Utils.Windows.Windows;
 
 namespace Obrotro.Evretor.CdfCapture.Service
 {
