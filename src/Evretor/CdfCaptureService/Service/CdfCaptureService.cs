@@ -242,7 +242,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 
 			_traceModule.TraceInformation(nameof(CdfCaptureService) + "." + nameof(RotateCommand) + "...");
 
-			using (_traceModule.TracePerformance(nameof(CdfCaptureService) + "." + nameof(RotateCommand) + " - Took: {{Elapsed}}"))
+			using (_traceModule.TracePerformance(nameof(CdfCaptureService) + "." + nameof(RotateCommand) + " - Took: {Elapsed}"))
 			{
 				CaptureSession.Rotate();
 			}
@@ -259,7 +259,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 
 			_traceModule.TraceInformation(nameof(CdfCaptureService) + "." + nameof(ApplyConfigCommand) + "...");
 
-			using (_traceModule.TracePerformance(nameof(CdfCaptureService) + "." + nameof(ApplyConfigCommand) + " - Took: {{Elapsed}}"))
+			using (_traceModule.TracePerformance(nameof(CdfCaptureService) + "." + nameof(ApplyConfigCommand) + " - Took: {Elapsed}"))
 			{
 				try
 				{
@@ -299,7 +299,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 
 			_traceModule.TraceInformation(nameof(CdfCaptureService) + "." + nameof(StopCommand) + "...");
 
-			using (_traceModule.TracePerformance(nameof(CdfCaptureService) + "." + nameof(StopCommand) + " - Took: {{Elapsed}}"))
+			using (_traceModule.TracePerformance(nameof(CdfCaptureService) + "." + nameof(StopCommand) + " - Took: {Elapsed}"))
 			{
 				CaptureSession.Stop();
 			}
