@@ -31,7 +31,7 @@ namespace Obrotro.Evretor.CdfCapture.Service.Tests
             using (var service = Start("Enabled"))
             {
                 Trace("Enabled", "a \"quoted\", message");
-                Trace("Disabled", "never");
+                Trace("Other", "never");
                 Command(service, ServiceCommands.Flush);
                 string[] lines = File.ReadAllLines(s_csv);
                 Assert.Equal("Time,Module,Level,ProcessId,ThreadId,Message", lines[0]);
