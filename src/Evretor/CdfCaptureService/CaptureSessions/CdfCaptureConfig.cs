@@ -22,7 +22,7 @@ namespace Obrotro.Evretor.CdfCapture.Service.CaptureSessions
         [DataMember]
         public string Name { get; set; }
 
-        [DataMember(EmitDefaultValue = false)]
+        [DataMember]
         public string Guid { get; set; }
 
         [DataMember]

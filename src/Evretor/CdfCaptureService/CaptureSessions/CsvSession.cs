@@ -27,7 +27,7 @@ namespace Obrotro.Evretor.CdfCapture.Service.CaptureSessions
             TraceModule = traceModule;
         }
 
-        public virtual bool CanFlush => true;
+        public bool CanFlush => true;
 
         public virtual bool CanRotate => TraceModule.TraceProvider is QueuedCsvProvider;
 

@@ -29,7 +29,7 @@ namespace Obrotro.Evretor.CdfCapture.Service.CaptureSessions
             lock (_latest)
             {
                 _log?.Flush();
-                File.WriteAllLines(Open("CdfAutoLog.InMemory.LogFileName"), _latest.Select(record => record.ToString()));
+                File.WriteAllLines(FileName("CdfAutoLog.InMemory.LogFileName"), _latest.Select(record => record.ToString()));
             }
         }
 
@@ -47,7 +47,7 @@ namespace Obrotro.Evretor.CdfCapture.Service.CaptureSessions
         {
             lock (_latest)
             {
-                _log = _log ?? new StreamWriter(Open("CdfAutoLog.LogFileName"), true);
+                _log = _log ?? new StreamWriter(FileName("CdfAutoLog.LogFileName"), true);
                 _log.WriteLine(record);
                 _latest.Enqueue(record);
                 if (_latest.Count > InMemoryCount)
@@ -57,7 +57,7 @@ namespace Obrotro.Evretor.CdfCapture.Service.CaptureSessions
             }
         }
 
-        private static string Open(string setting)
+        private static string FileName(string setting)
         {
             string fileName = ConfigurationManager.AppSettings[setting];
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName)));
