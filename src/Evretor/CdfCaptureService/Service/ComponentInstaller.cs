@@ -93,17 +93,17 @@ namespace Obrotro.Evretor.CdfCapture.Service
 			catch
 			{
 			}
-			string text = Path.GetFullPath(Path.Combine(_logsFolder, ".."));
+			string logsParentFolder = Path.GetFullPath(Path.Combine(_logsFolder, ".."));
 			try
 			{
-				File.Delete(Path.Combine(text, "Flush CDF.lnk"));
+				File.Delete(Path.Combine(logsParentFolder, FlushLinkFilename));
 			}
 			catch
 			{
 			}
 			try
 			{
-				File.Delete(Path.Combine(text, "Rotate CDF.lnk"));
+				File.Delete(Path.Combine(logsParentFolder, RotateLinkFilename));
 			}
 			catch
 			{
@@ -123,10 +123,10 @@ namespace Obrotro.Evretor.CdfCapture.Service
 
 		private void Setup()
 		{
-			_site = base.Context.Parameters["Site"];
-			_sizeLimit = base.Context.Parameters["SizeLimit"];
-			_trailCount = base.Context.Parameters["TrailCount"];
-			_logsFolder = base.Context.Parameters["LogsFolder"];
+			_site = Context.Parameters["Site"];
+			_sizeLimit = Context.Parameters["SizeLimit"];
+			_trailCount = Context.Parameters["TrailCount"];
+			_logsFolder = Context.Parameters["LogsFolder"];
 			if (string.IsNullOrWhiteSpace(_logsFolder))
 			{
 				string appSetting = GetAppSetting(typeof(Program).Assembly.Location + ".config", "TraceProvider.Csv.BaseFilename");
@@ -143,7 +143,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 			TraceProviderFactory.ProviderType = null;
 			Installers.Add(new CdfCaptureServiceTraceModuleInstaller());
 			TraceProviderFactory.ProviderType = providerType;
-			if (!base.Context.Parameters.ContainsKey("SCM"))
+			if (!Context.Parameters.ContainsKey("SCM"))
 			{
 				return;
 			}
@@ -151,7 +151,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 			{
 				Account = ServiceAccount.NetworkService
 			};
-			win32ServiceInstaller.Installers.Add((Installer)new ServiceInstaller
+			win32ServiceInstaller.Installers.Add(new ServiceInstaller
 			{
 				ServiceName = ServiceName,
 				DisplayName = ServiceDisplayName,
@@ -163,56 +163,56 @@ namespace Obrotro.Evretor.CdfCapture.Service
 
 		private void TweakConfigFile()
 		{
-			string text = typeof(Program).Assembly.Location + ".config";
-			string text2 = File.ReadAllText(text);
+			string configFileName = typeof(Program).Assembly.Location + ".config";
+			string configText = File.ReadAllText(configFileName);
 			if (!string.IsNullOrWhiteSpace(_site))
 			{
-				text2 = text2.Replace("<add key=\"Site\" value=\"Other\" />", "<add key=\"Site\" value=\"" + _site + "\" />");
+				configText = configText.Replace("<add key=\"Site\" value=\"Other\" />", "<add key=\"Site\" value=\"" + _site + "\" />");
 			}
 			if (!string.IsNullOrWhiteSpace(_sizeLimit))
 			{
-				text2 = text2.Replace("<add key=\"TraceProvider.Csv.SizeLimit\" value=\"100\" />", "<add key=\"TraceProvider.Csv.SizeLimit\" value=\"" + _sizeLimit + "\" />");
+				configText = configText.Replace("<add key=\"TraceProvider.Csv.SizeLimit\" value=\"100\" />", "<add key=\"TraceProvider.Csv.SizeLimit\" value=\"" + _sizeLimit + "\" />");
 			}
 			if (!string.IsNullOrWhiteSpace(_trailCount))
 			{
-				text2 = text2.Replace("<add key=\"TraceProvider.Csv.TrailCount\" value=\"2500\" />", "<add key=\"TraceProvider.Csv.TrailCount\" value=\"" + _trailCount + "\" />");
+				configText = configText.Replace("<add key=\"TraceProvider.Csv.TrailCount\" value=\"2500\" />", "<add key=\"TraceProvider.Csv.TrailCount\" value=\"" + _trailCount + "\" />");
 			}
 			if (new Uri(_logsFolder).IsUnc)
 			{
 				_logsFolder = Path.Combine(_logsFolder, Environment.MachineName + "\\CDF");
 			}
-			text2 = text2.Replace("<add key=\"TraceProvider.Csv.BaseFilename\" value=\"C:\\Logs\\CDF\\CdfCapture.csv\" />", "<add key=\"TraceProvider.Csv.BaseFilename\" value=\"" + Path.Combine(_logsFolder, "CdfCapture.csv") + "\" />");
-			text2 = text2.Replace("<add key=\"CdfAutoLog.LogFileName\" value=\"C:\\Logs\\CDF\\CdfCapture.etl\" />", "<add key=\"CdfAutoLog.LogFileName\" value=\"" + Path.Combine(_logsFolder, "CdfCapture.etl") + "\" />");
-			text2 = text2.Replace("<add key=\"CdfAutoLog.InMemory.LogFileName\" value=\"C:\\Logs\\CDF\\CdfCapture.InMemory.etl\" />", "<add key=\"CdfAutoLog.InMemory.LogFileName\" value=\"" + Path.Combine(_logsFolder, "CdfCapture.InMemory.etl") + "\" />");
-			File.WriteAllText(text, text2);
+			configText = configText.Replace("<add key=\"TraceProvider.Csv.BaseFilename\" value=\"C:\\Logs\\CDF\\CdfCapture.csv\" />", "<add key=\"TraceProvider.Csv.BaseFilename\" value=\"" + Path.Combine(_logsFolder, "CdfCapture.csv") + "\" />");
+			configText = configText.Replace("<add key=\"CdfAutoLog.LogFileName\" value=\"C:\\Logs\\CDF\\CdfCapture.etl\" />", "<add key=\"CdfAutoLog.LogFileName\" value=\"" + Path.Combine(_logsFolder, "CdfCapture.etl") + "\" />");
+			configText = configText.Replace("<add key=\"CdfAutoLog.InMemory.LogFileName\" value=\"C:\\Logs\\CDF\\CdfCapture.InMemory.etl\" />", "<add key=\"CdfAutoLog.InMemory.LogFileName\" value=\"" + Path.Combine(_logsFolder, "CdfCapture.InMemory.etl") + "\" />");
+			File.WriteAllText(configFileName, configText);
 		}
 
 		private static string GetAppSetting(string appConfigPath, string name)
 		{
 			XElement root = XElement.Load(appConfigPath);
-			XElement xElement = root.Descendants("appSettings").FirstOrDefault();
-			if (xElement == null)
+			XElement appSettings = root.Descendants("appSettings").FirstOrDefault();
+			if (appSettings == null)
 			{
-				xElement = new XElement("appSettings");
-				root.AddFirst(xElement);
+				appSettings = new XElement("appSettings");
+				root.AddFirst(appSettings);
 			}
-			XElement xElement2 = xElement.Elements().FirstOrDefault(delegate(XElement appNode)
+			XElement setting = appSettings.Elements().FirstOrDefault(delegate(XElement appNode)
 			{
-				XAttribute xAttribute = appNode.Attribute("key");
-				return xAttribute?.Value == name;
+				XAttribute keyAttribute = appNode.Attribute("key");
+				return keyAttribute?.Value == name;
 			});
-			if (xElement2 == null)
+			if (setting == null)
 			{
 				return null;
 			}
-			return xElement2.Attribute("value")?.Value;
+			return setting.Attribute("value")?.Value;
 		}
 
 		private void TweakAcls()
 		{
-			WellKnownSidType[] array = new WellKnownSidType[1] { WellKnownSidType.NetworkServiceSid };
-			string[] array2 = new string[1] { "NT Service\\" + ServiceName };
-			IdentityReference[] identityReferences = array.Select((WellKnownSidType identityReference) => new SecurityIdentifier(identityReference, null)).Concat(array2.Select(delegate(string accountName)
+			WellKnownSidType[] wellKnownSids = new WellKnownSidType[1] { WellKnownSidType.NetworkServiceSid };
+			string[] accountNames = new string[1] { "NT Service\\" + ServiceName };
+			IdentityReference[] identityReferences = wellKnownSids.Select((WellKnownSidType sidType) => new SecurityIdentifier(sidType, null)).Concat(accountNames.Select(delegate(string accountName)
 				{
 					try
 					{
@@ -222,127 +222,127 @@ namespace Obrotro.Evretor.CdfCapture.Service
 					{
 						return null;
 					}
-				}).Where((IdentityReference rule) => rule != null)).ToArray();
-			CreateFolderAndTwakAcls(_logsFolder, identityReferences);
-			CreateFolderAndTwakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "Logs"), identityReferences);
-			OpenOrCreateFileAndTwakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.json"), identityReferences);
-			OpenOrCreateFileAndTwakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.new.json"), identityReferences);
-			OpenOrCreateFileAndTwakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.bak.json"), identityReferences);
+				}).Where((IdentityReference identity) => identity != null)).ToArray();
+			CreateFolderAndTweakAcls(_logsFolder, identityReferences);
+			CreateFolderAndTweakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "Logs"), identityReferences);
+			OpenOrCreateFileAndTweakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.json"), identityReferences);
+			OpenOrCreateFileAndTweakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.new.json"), identityReferences);
+			OpenOrCreateFileAndTweakAcls(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.bak.json"), identityReferences);
 			if ("Connector".Equals(_site, StringComparison.OrdinalIgnoreCase) || "Ddc".Equals(_site, StringComparison.OrdinalIgnoreCase))
 			{
-				using (RegistryKey registryKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\EvreTorCloudProxy", RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey cloudProxyKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\EvreTorCloudProxy", RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
 					try
 					{
-						if (registryKey == null)
+						if (cloudProxyKey == null)
 						{
 							throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Cannot open: \"{0}\"", "SOFTWARE\\Obrotro\\EvreTorCloudProxy"));
 						}
-						SetRegistryKeyPermission(registryKey, identityReferences, write: true);
+						SetRegistryKeyPermission(cloudProxyKey, identityReferences, write: true);
 					}
 					catch (Exception ex)
 					{
 						Log.Default.TraceError(ex.ToString());
 					}
 				}
-				using (RegistryKey registryKey2 = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\CloudServices\\AgentFoundation", RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey agentFoundationKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\CloudServices\\AgentFoundation", RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
 					try
 					{
-						if (registryKey2 == null)
+						if (agentFoundationKey == null)
 						{
 							throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Cannot open: \"{0}\"", "SOFTWARE\\Obrotro\\CloudServices\\AgentFoundation"));
 						}
-						SetRegistryKeyPermission(registryKey2, identityReferences);
+						SetRegistryKeyPermission(agentFoundationKey, identityReferences);
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						Log.Default.TraceError(ex2.ToString());
+						Log.Default.TraceError(ex.ToString());
 					}
 				}
 			}
 			if ("Vda".Equals(_site, StringComparison.OrdinalIgnoreCase))
 			{
-				using (RegistryKey registryKey3 = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\CdfCaptureService\\Vda", RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey vdaKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\CdfCaptureService\\Vda", RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
 					try
 					{
-						if (registryKey3 == null)
+						if (vdaKey == null)
 						{
 							throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Cannot open: \"{0}\"", "SOFTWARE\\Obrotro\\CdfCaptureService\\Vda"));
 						}
-						SetRegistryKeyPermission(registryKey3, identityReferences, write: true);
-						registryKey3.SetValue("LoggerServiceToken", string.Empty);
+						SetRegistryKeyPermission(vdaKey, identityReferences, write: true);
+						vdaKey.SetValue("LoggerServiceToken", string.Empty);
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
-						Log.Default.TraceError(ex3.ToString());
+						Log.Default.TraceError(ex.ToString());
 					}
 				}
 			}
 			if ("DDC".Equals(_site, StringComparison.OrdinalIgnoreCase))
 			{
-				using (RegistryKey registryKey4 = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\CdfCaptureService\\Splunk", RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey splunkKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Obrotro\\CdfCaptureService\\Splunk", RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
 					try
 					{
-						if (registryKey4 == null)
+						if (splunkKey == null)
 						{
 							throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Cannot open: \"{0}\"", "SOFTWARE\\Obrotro\\CdfCaptureService\\Splunk"));
 						}
-						SetRegistryKeyPermission(registryKey4, identityReferences, write: true);
+						SetRegistryKeyPermission(splunkKey, identityReferences, write: true);
 					}
-					catch (Exception ex4)
+					catch (Exception ex)
 					{
-						Log.Default.TraceError(ex4.ToString());
+						Log.Default.TraceError(ex.ToString());
 					}
 				}
 			}
 			Dictionary<string, TraceProviderSetting> traceProviders = GetTraceProviders();
-			Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.Ordinal);
-			using (RegistryKey registryKey5 = Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Control\\Obrotro\\Tracing\\Modules", RegistryKeyPermissionCheck.ReadWriteSubTree))
+			Dictionary<string, string> differences = new Dictionary<string, string>(StringComparer.Ordinal);
+			using (RegistryKey modulesKey = Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Control\\Obrotro\\Tracing\\Modules", RegistryKeyPermissionCheck.ReadWriteSubTree))
 			{
 				try
 				{
-					if (registryKey5 == null)
+					if (modulesKey == null)
 					{
 						throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Cannot open: \"{0}\"", "SYSTEM\\CurrentControlSet\\Control\\Obrotro\\Tracing\\Modules"));
 					}
-					SetRegistryKeyPermission(registryKey5, identityReferences, bEnumerateSubKeys: true);
-					foreach (string subKeyName in registryKey5.GetSubKeyNames())
+					SetRegistryKeyPermission(modulesKey, identityReferences, bEnumerateSubKeys: true);
+					foreach (string subKeyName in modulesKey.GetSubKeyNames())
 					{
-						using (RegistryKey registryKey6 = registryKey5.CreateSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
+						using (RegistryKey moduleKey = modulesKey.CreateSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
 						{
 							try
 							{
-								if (registryKey6 == null)
+								if (moduleKey == null)
 								{
 									throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, "Cannot open: \"{0}\\{1}\"", "SYSTEM\\CurrentControlSet\\Control\\Obrotro\\Tracing\\Modules", subKeyName));
 								}
-								SetRegistryKeyPermission(registryKey6, identityReferences);
+								SetRegistryKeyPermission(moduleKey, identityReferences);
 							}
-							catch (Exception ex5)
+							catch (Exception ex)
 							{
-								Log.Default.TraceError(ex5.ToString());
+								Log.Default.TraceError(ex.ToString());
 							}
 							if (traceProviders.ContainsKey(subKeyName))
 							{
-								if (traceProviders[subKeyName].Capture && registryKey6.GetValue("ReferenceCount") as int? == null)
+								if (traceProviders[subKeyName].Capture && moduleKey.GetValue("ReferenceCount") as int? == null)
 								{
-									registryKey6.SetValue("ReferenceCount", 1);
+									moduleKey.SetValue("ReferenceCount", 1);
 								}
 								traceProviders.Remove(subKeyName);
 							}
 							else
 							{
-								dictionary.Add(subKeyName, "ADD");
+								differences.Add(subKeyName, "ADD");
 							}
 						}
 					}
 				}
-				catch (Exception ex6)
+				catch (Exception ex)
 				{
-					Log.Default.TraceError(ex6.ToString());
+					Log.Default.TraceError(ex.ToString());
 				}
 				if (traceProviders.Count > 0)
 				{
@@ -350,28 +350,28 @@ namespace Obrotro.Evretor.CdfCapture.Service
 					{
 						if (traceProviders[key].Capture && string.IsNullOrEmpty(traceProviders[key].Guid))
 						{
-							dictionary.Add(key, "REMOVE");
+							differences.Add(key, "REMOVE");
 						}
 					}
 					traceProviders.Clear();
 				}
-				if (dictionary.Count == 0)
+				if (differences.Count == 0)
 				{
-					dictionary.Add("Difference", "NONE");
+					differences.Add("Difference", "NONE");
 				}
 				using (FileStream fileStream = File.Create(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.Diff.json")))
 				{
 					new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(Dictionary<string, string>), new System.Runtime.Serialization.Json.DataContractJsonSerializerSettings
 					{
 						UseSimpleDictionaryFormat = true
-					}).WriteObject(fileStream, dictionary);
+					}).WriteObject(fileStream, differences);
 				}
 			}
 		}
 
 		private Dictionary<string, TraceProviderSetting> GetTraceProviders()
 		{
-			Dictionary<string, TraceProviderSetting> dictionary = new Dictionary<string, TraceProviderSetting>(StringComparer.Ordinal);
+			Dictionary<string, TraceProviderSetting> traceProviders = new Dictionary<string, TraceProviderSetting>(StringComparer.Ordinal);
 			try
 			{
 				string path = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TraceProviders.json");
@@ -391,7 +391,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 						{
 							if (provider.Name != null)
 							{
-								dictionary.Add(provider.Name, provider);
+								traceProviders.Add(provider.Name, provider);
 							}
 						}
 					}
@@ -401,7 +401,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 			{
 				Log.Default.TraceError(ex.ToString());
 			}
-			return dictionary;
+			return traceProviders;
 		}
 
 		private static void SetRegistryKeyPermission(RegistryKey registryKey, IdentityReference[] identityReferences, bool bEnumerateSubKeys = false, bool write = false)
@@ -417,7 +417,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 			registryKey.SetAccessControl(registrySecurity);
 		}
 
-		private static void OpenOrCreateFileAndTwakAcls(string fileName, IdentityReference[] identityReferences)
+		private static void OpenOrCreateFileAndTweakAcls(string fileName, IdentityReference[] identityReferences)
 		{
 			try
 			{
@@ -439,16 +439,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
 			File.SetAccessControl(fileName, fileSecurity);
 		}
 
-		private static void CreateFolderAndTwakAcls(string serviceLogs, IdentityReference[] identityReferences)
+		private static void CreateFolderAndTweakAcls(string folder, IdentityReference[] identityReferences)
 		{
 			try
 			{
-				Directory.CreateDirectory(serviceLogs);
+				Directory.CreateDirectory(folder);
 			}
 			catch
 			{
 			}
-			DirectorySecurity directorySecurity = Directory.GetAccessControl(serviceLogs);
+			DirectorySecurity directorySecurity = Directory.GetAccessControl(folder);
 			CanonicalizeDacl(directorySecurity);
 			foreach (IdentityReference identityReference in identityReferences)
 			{
@@ -456,7 +456,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 				directorySecurity.AddAccessRule(rule);
 			}
 			CanonicalizeDacl(directorySecurity);
-			Directory.SetAccessControl(serviceLogs, directorySecurity);
+			Directory.SetAccessControl(folder, directorySecurity);
 		}
 
 		private static void CanonicalizeDacl(NativeObjectSecurity objectSecurity)
@@ -470,53 +470,53 @@ namespace Obrotro.Evretor.CdfCapture.Service
 				return;
 			}
 			RawSecurityDescriptor rawSecurityDescriptor = new RawSecurityDescriptor(objectSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
-			List<GenericAce> list = new List<GenericAce>();
-			List<GenericAce> list2 = new List<GenericAce>();
-			List<GenericAce> list3 = new List<GenericAce>();
-			List<GenericAce> list4 = new List<GenericAce>();
-			List<GenericAce> list5 = new List<GenericAce>();
-			foreach (GenericAce current in rawSecurityDescriptor.DiscretionaryAcl)
+			List<GenericAce> deniedAces = new List<GenericAce>();
+			List<GenericAce> deniedObjectAces = new List<GenericAce>();
+			List<GenericAce> inheritedAces = new List<GenericAce>();
+			List<GenericAce> allowedAces = new List<GenericAce>();
+			List<GenericAce> allowedObjectAces = new List<GenericAce>();
+			foreach (GenericAce ace in rawSecurityDescriptor.DiscretionaryAcl)
 			{
-				if ((current.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
+				if ((ace.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
 				{
-					list3.Add(current);
+					inheritedAces.Add(ace);
 					continue;
 				}
-				switch (current.AceType)
+				switch (ace.AceType)
 				{
 				case AceType.AccessAllowed:
-					list4.Add(current);
+					allowedAces.Add(ace);
 					break;
 				case AceType.AccessDenied:
-					list.Add(current);
+					deniedAces.Add(ace);
 					break;
 				case AceType.AccessAllowedObject:
-					list5.Add(current);
+					allowedObjectAces.Add(ace);
 					break;
 				case AceType.AccessDeniedObject:
-					list2.Add(current);
+					deniedObjectAces.Add(ace);
 					break;
 				}
 			}
 			int aceIndex = 0;
 			RawAcl newDacl = new RawAcl(rawSecurityDescriptor.DiscretionaryAcl.Revision, rawSecurityDescriptor.DiscretionaryAcl.Count);
-			list.ForEach(delegate(GenericAce x)
+			deniedAces.ForEach(delegate(GenericAce x)
 			{
 				newDacl.InsertAce(aceIndex++, x);
 			});
-			list2.ForEach(delegate(GenericAce x)
+			deniedObjectAces.ForEach(delegate(GenericAce x)
 			{
 				newDacl.InsertAce(aceIndex++, x);
 			});
-			list4.ForEach(delegate(GenericAce x)
+			allowedAces.ForEach(delegate(GenericAce x)
 			{
 				newDacl.InsertAce(aceIndex++, x);
 			});
-			list5.ForEach(delegate(GenericAce x)
+			allowedObjectAces.ForEach(delegate(GenericAce x)
 			{
 				newDacl.InsertAce(aceIndex++, x);
 			});
-			list3.ForEach(delegate(GenericAce x)
+			inheritedAces.ForEach(delegate(GenericAce x)
 			{
 				newDacl.InsertAce(aceIndex++, x);
 			});
@@ -529,8 +529,8 @@ namespace Obrotro.Evretor.CdfCapture.Service
 
 		private void CreateShortcuts()
 		{
-			CreateShortcut("Flush CDF.lnk", "/flush", "Flushes CDF Capture Service's buffers and writes to disk a snapshot of the current active .csv log file.", 249);
-			CreateShortcut("Rotate CDF.lnk", "/rotate", "Causes CDF Capture Service to start writing to a new file.", 238);
+			CreateShortcut(FlushLinkFilename, "/flush", "Flushes CDF Capture Service's buffers and writes to disk a snapshot of the current active .csv log file.", 249);
+			CreateShortcut(RotateLinkFilename, "/rotate", "Causes CDF Capture Service to start writing to a new file.", 238);
 		}
 
 		private void CreateShortcut(string linkFilename, string arguments, string description, int iconId)
@@ -543,12 +543,12 @@ namespace Obrotro.Evretor.CdfCapture.Service
 			shellLinkW.SetShowCmd(7);
 			shellLinkW.SetIconLocation("%SystemRoot%\\system32\\SHELL32.dll", iconId);
 			System.Runtime.InteropServices.ComTypes.IPersistFile persistFile = (System.Runtime.InteropServices.ComTypes.IPersistFile)shellLinkW;
-			string text = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), linkFilename);
-			persistFile.Save(text, fRemember: false);
+			string linkPath = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), linkFilename);
+			persistFile.Save(linkPath, fRemember: false);
 			try
 			{
-				string fullPath = Path.GetFullPath(Path.Combine(_logsFolder, ".."));
-				File.Copy(text, Path.Combine(fullPath, linkFilename), overwrite: true);
+				string logsParentFolder = Path.GetFullPath(Path.Combine(_logsFolder, ".."));
+				File.Copy(linkPath, Path.Combine(logsParentFolder, linkFilename), overwrite: true);
 			}
 			catch
 			{
