@@ -145,16 +145,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                                 {
                                     Log.Console.TraceInformation("Flushing...");
 
-                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                             MutexRights.Modify | MutexRights.Synchronize, 100))
                                     {
-                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                                        EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                         {
                                             mutex.WaitOne();
                                             try
                                             {
-                                                serviceController.ExecuteCommand(128);
+                                                serviceController.ExecuteCommand((int)ServiceCommands.Flush);
                                                 ev.WaitOne();
                                             }
                                             finally { mutex.ReleaseMutex(); }
@@ -194,16 +194,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                                 {
                                     Log.Console.TraceInformation("Rotating...");
 
-                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                             MutexRights.Modify | MutexRights.Synchronize, 100))
                                     {
-                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                                        EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                         {
                                             mutex.WaitOne();
                                             try
                                             {
-                                                serviceController.ExecuteCommand(129);
+                                                serviceController.ExecuteCommand((int)ServiceCommands.Rotate);
                                                 ev.WaitOne();
                                             }
                                             finally { mutex.ReleaseMutex(); }
@@ -243,16 +243,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                                 {
                                     Log.Console.TraceInformation("Applying new configuration...");
 
-                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                             MutexRights.Modify | MutexRights.Synchronize, 100))
                                     {
-                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                                                         EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                         {
                                             mutex.WaitOne();
                                             try
                                             {
-                                                serviceController.ExecuteCommand(130);
+                                                serviceController.ExecuteCommand((int)ServiceCommands.ApplyConfig);
                                                 ev.WaitOne();
                                             }
                                             finally { mutex.ReleaseMutex(); }
@@ -292,16 +292,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                                 {
                                     Log.Console.TraceInformation("Stopping...");
 
-                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                             MutexRights.Modify | MutexRights.Synchronize, 100))
                                     {
-                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                                        EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                         {
                                             mutex.WaitOne();
                                             try
                                             {
-                                                serviceController.ExecuteCommand(131);
+                                                serviceController.ExecuteCommand((int)ServiceCommands.Stop);
                                                 ev.WaitOne();
                                             }
                                             finally { mutex.ReleaseMutex(); }
@@ -395,16 +395,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                                 {
                                     Log.Console.TraceInformation("Flushing...");
 
-                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                             MutexRights.Modify | MutexRights.Synchronize, 100))
                                     {
-                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                                        EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                         {
                                             mutex.WaitOne();
                                             try
                                             {
-                                                cdfCapture.ExecuteCustomCommand(128);
+                                                cdfCapture.ExecuteCustomCommand((int)ServiceCommands.Flush);
                                                 ev.WaitOne();
                                             }
                                             finally { mutex.ReleaseMutex(); }
@@ -423,16 +423,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                                 {
                                     Log.Console.TraceInformation("Rotating...");
 
-                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                             MutexRights.Modify | MutexRights.Synchronize, 100))
                                     {
-                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                                        EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                         {
                                             mutex.WaitOne();
                                             try
                                             {
-                                                cdfCapture.ExecuteCustomCommand(129);
+                                                cdfCapture.ExecuteCustomCommand((int)ServiceCommands.Rotate);
                                                 ev.WaitOne();
                                             }
                                             finally { mutex.ReleaseMutex(); }
@@ -451,16 +451,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                                 {
                                     Log.Console.TraceInformation("ApplyConfig...");
 
-                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                                    using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                             MutexRights.Modify | MutexRights.Synchronize, 100))
                                     {
-                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                        using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                                        EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                         {
                                             mutex.WaitOne();
                                             try
                                             {
-                                                cdfCapture.ExecuteCustomCommand(130);
+                                                cdfCapture.ExecuteCustomCommand((int)ServiceCommands.ApplyConfig);
                                                 ev.WaitOne();
                                             }
                                             finally { mutex.ReleaseMutex(); }
@@ -483,16 +483,16 @@ namespace Obrotro.Evretor.CdfCapture.Service
                         {
                             Log.Console.TraceInformation("Stopping...");
 
-                            using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandMutex",
+                            using (System.Threading.Mutex mutex = Mutex.OpenOrCreate(CdfCaptureService.CustomCommandMutexName,
                                                                     MutexRights.Modify | MutexRights.Synchronize, 100))
                             {
-                                using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(@"Global\CdfCaptureService:CustomCommandEvent",
+                                using (System.Threading.EventWaitHandle ev = Event.OpenOrCreate(CdfCaptureService.CustomCommandEventName,
                                                                            EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, 100))
                                 {
                                     mutex.WaitOne();
                                     try
                                     {
-                                        cdfCapture.ExecuteCustomCommand(131);
+                                        cdfCapture.ExecuteCustomCommand((int)ServiceCommands.Stop);
                                         ev.WaitOne();
                                     }
                                     finally { mutex.ReleaseMutex(); }
