@@ -114,7 +114,7 @@ namespace Obrotro.Evretor.CdfCapture.Service
 						_siteId = SiteIds.Unknown;
 					}
 
-					_captureSession = _siteId == SiteIds.Lbm ? (ICaptureSession) new EtlSession(this, _traceModule) : new CsvSession(this, _traceModule);
+					_captureSession = _siteId == SiteIds.Lbm ? new EtlSession(this, _traceModule) : new CsvSession(this, _traceModule);
 
 					_captureSession.OnStart(
 						() =>
